@@ -1,0 +1,72 @@
+using System;
+using Ninject;
+using Ninject.Modules;
+
+namespace Plugin.EvbeNor.App.DependencyInjection.Controllers
+{
+    /// <summary>
+    /// Контроллер управления структурой объектов приложения
+    /// </summary>
+    public class NinjectController : IDisposable
+    {
+        /// <summary>
+        /// Ninject-модуль зависимостей
+        /// </summary>
+        private readonly NinjectModule Module;
+        
+        /// <summary>
+        /// Главный контроллер, обеспечивающий работу плагина с DI фреймворком
+        /// </summary>
+        public IKernel Kernel { get; private set; }
+
+        /// <param name="modul">Ninject-модуль зависимостей</param>
+        public NinjectController(NinjectModule modul)
+        {
+            Module = modul;
+            
+            ResetModule();
+        }
+
+        /// <summary>
+        /// Сбросить внедрения зависимостей
+        /// </summary>
+        public void ResetModule()
+        {
+            Kernel = new StandardKernel(Module);
+        }
+        
+        /// <summary>
+        /// Установить новый модуль зависимостей для плгана
+        /// </summary>
+        /// <param name="ninjectModule">Ninject-модуль зависимостей</param>
+        public void SetModule(NinjectModule ninjectModule)
+        {
+            Kernel = new StandardKernel(ninjectModule);
+        }
+
+        /// <inheritdoc cref="Dispose"/>
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        
+        /// <summary>
+        /// Метод, обеспечивающий освобождение ресурсов, занятых кодом
+        /// </summary>
+        /// <param name="disposing">Состояние ресурса</param>
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                // Освобождаем управляемые ресурсы
+                Module?.Dispose();
+            }
+        }
+
+        ~NinjectController()
+        {
+            Dispose(false);
+        }
+    }
+}

@@ -1,0 +1,78 @@
+using System.Linq;
+using Plugin.EvbeNor.App.Workers;
+
+namespace Plugin.EvbeNor
+{
+    public static class Main
+    {
+        public static App.Handlers.OrderChangedHandler OrderChangedHandler;
+        public static void Run(System.Collections.Generic.Stack<System.IDisposable> subscriptions)
+        {
+            try
+            {
+                UpdatePluginConfigs("market", "2.11.12");
+
+
+                if (PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal)
+                {
+                    App.Workers.Workers.Initialize(subscriptions);
+                }
+                subscriptions.Push(OrderChangedHandler = new App.Handlers.OrderChangedHandler());
+                subscriptions.Push(new App.Handlers.CafeSessionEventsHandler());
+                subscriptions.Push(new App.Handlers.NavigatingScreenHandler());
+                subscriptions.Push(
+                    App.Processors.ChequeTaskProcessor.Register()
+                );
+                try
+                {
+                    subscriptions.Push(new WebSocketRestartWorker(System.TimeSpan.FromMinutes(10)));
+                    subscriptions.Push(new OrderChangedHandlerRestartWorker(System.TimeSpan.FromDays(1)));
+                }
+                catch (System.Exception e)
+                {
+                    Serilog.Log.Error(e, e.Message);
+                }
+            }
+            catch (System.Exception e)
+            {
+                Serilog.Log.Error(e, e.Message);
+            }
+        }
+
+        static void UpdatePluginConfigs(string releaseType, string pluginVersion)
+        {
+            PluginContext
+                .Kernel
+                .Bind<App.Interfaces.IEvbeNorConfig>()
+                .ToMethod(context => App.Helpers.Config.EvbeNorConfigHelper.Load(releaseType))
+                .InSingletonScope();
+
+            var ips = PluginContext.WebServerConfig.Ips;
+            if (PluginContext.WebServerConfig.EnabledDemo)
+            {
+                ips = ips
+                          .Prepend(PluginContext.WebServerConfig.DemoIp)
+                          .Distinct()
+                          .ToArray();
+            }
+            var connectResposne = PluginContext.AuthClient.Connect(ips, PluginContext.WebServerConfig.Port, System.Version.Parse(pluginVersion), PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal);
+
+            if (connectResposne?.IsSuccess == true)
+            {
+                PluginContext.PluginConfig.RestaurantCode = connectResposne?.RestaurantCode;
+                PluginContext.PluginConfig.JoinUsUrl = connectResposne?.JoinUsUrl;
+                PluginContext.PluginConfig.Key = connectResposne?.Key;
+                PluginContext.PosConfig.IsEnabled = connectResposne?.PosEnabled;
+                PluginContext.PosConfig.Address = connectResposne?.PosAddress;
+                PluginContext.PosConfig.CredentialsString = connectResposne?.CredentialsString;
+                PluginContext.PosConfig.Credentials = connectResposne?.Credentials;
+                PluginContext.PosConfig.Port = connectResposne?.PosPort;
+                PluginContext.PosConfig.WalletId = connectResposne?.WalletId ?? System.Guid.Empty;
+            }
+        }
+        public static void Stop()
+        {
+            PluginContext.AuthClient.Disconnect();
+        }
+    }
+}
