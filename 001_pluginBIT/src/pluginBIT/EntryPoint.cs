@@ -10,6 +10,7 @@ using Sentry;
 using Sentry.Serilog;
 using Serilog;
 using Serilog.Events;
+using PluginContext = Resto.Front.Api.PluginContext;
 
 #pragma warning disable CA1707
 namespace Plugin
@@ -43,7 +44,7 @@ namespace Plugin
 
         private static void InitializeLogger()
         {
-            var token = BeInTouchConfigHelper.Load("market").Token;
+            var token = EvbeNorConfigHelper.Load("market").Token;
             var terminalId = PluginContext.Operations.GetHostTerminal()?.Id.ToString();
 
             Log.Logger = new LoggerConfiguration()

@@ -370,7 +370,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
             );
         }
 
-        public void SendOkResponse(Socket clientSocket, byte[] bContent, string contentType)
+        public void SendOkResponse(Socket clientSocket, byte[] bContent, string contentType = "application/json; charset=utf-8")
         {
             SendResponse(clientSocket, bContent, "200 OK", contentType);
         }

@@ -43,7 +43,7 @@ namespace Plugin.EvbeNor
         {
             PluginContext
                 .Kernel
-                .Bind<App.Interfaces.IEvbeNorConfig>()
+                .Bind<App.Interfaces.IBeInTouchConfig>()
                 .ToMethod(context => App.Helpers.Config.EvbeNorConfigHelper.Load(releaseType))
                 .InSingletonScope();
 

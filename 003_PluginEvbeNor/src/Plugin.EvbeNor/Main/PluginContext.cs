@@ -1,5 +1,5 @@
 using System;
-using Clients.EvbeNor.Clients;
+using Clients.BeInTouch.Clients;
 using Clients.IikoCard.Pos.Interfaces;
 using LazyCache;
 using Ninject;
@@ -9,6 +9,7 @@ using Plugin.EvbeNor.App.DependencyInjection.Modules;
 using Plugin.EvbeNor.App.Interfaces;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Security;
+using IAuthClient = Clients.BeInTouch.Clients.IAuthClient;
 
 namespace Plugin.EvbeNor
 {
@@ -25,7 +26,7 @@ namespace Plugin.EvbeNor
         public static INotificationService Notifications => Kernel.Get<INotificationService>();
         public static IPluginIntegrationService Integration => Kernel.Get<IPluginIntegrationService>();
 
-        public static IEvbeNorConfig EvbeNorConfig => Kernel.Get<IEvbeNorConfig>();
+        public static IBeInTouchConfig BeInTouchConfig => Kernel.Get<IBeInTouchConfig>();
         public static IPluginConfig PluginConfig => Kernel.Get<IPluginConfig>();
         public static IWebServerConfig WebServerConfig => Kernel.Get<IWebServerConfig>();
         public static IPosConfig PosConfig => Kernel.Get<IPosConfig>();

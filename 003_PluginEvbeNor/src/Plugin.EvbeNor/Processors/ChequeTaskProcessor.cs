@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using Awesome.Iiko.Context;
 using Plugin.EvbeNor.App.Extensions.Order;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Device;

@@ -1,5 +1,4 @@
 using Awesome.Worker.Base;
-using Plugin.EvbeNor.App.WebServer.Models;
 using System;
 using System.Linq;
 
@@ -19,7 +18,7 @@ namespace Plugin.EvbeNor.App.Workers
 
                 var orders = PluginContext.Operations
                     .GetOrders(false, false)
-                    .Where(item => item.Status == Resto.Front.Api.Data.Orders.OrderStatus.CLOSED)
+                    .Where(item => item.Status == Resto.Front.Api.Data.Orders.OrderStatus.Closed)
                     .Where(x => x.OpenTime >= from && x.OpenTime <= to);
 
                 PluginContext.OrdersClient.SetOrderGroups(orders, PluginContext.Operations, false, false);

@@ -1,6 +1,5 @@
 using Awesome.Worker.Base;
 using Plugin.EvbeNor.App.Extensions.Order;
-using Plugin.EvbeNor.App.WebServer.Models;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
 using System;

@@ -1,5 +1,4 @@
 using Awesome.Worker.Base;
-using Plugin.EvbeNor.App.WebServer.Models;
 using System;
 
 namespace Plugin.EvbeNor.App.Workers

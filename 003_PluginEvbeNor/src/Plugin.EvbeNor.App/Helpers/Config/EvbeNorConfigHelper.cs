@@ -36,15 +36,15 @@ namespace Plugin.EvbeNor.App.Helpers.Config
         /// Загрузить конфигурацию плагина.
         /// </summary>
         /// <returns>Конфигурация плагина.</returns>
-        public static Models.EvbeNorConfig Load(string releaseType)
+        public static Models.BeInTouchConfig Load(string releaseType)
         {
             var configFilePath = Path.Combine(PluginContext.Integration.GetConfigsDirectoryPath(), PluginConfigFileName);
-            var result = Models.EvbeNorConfig.Default;
+            var result = Models.BeInTouchConfig.Default;
 
             // Если файл существует, то конфигурация плагина будет читаться из него.
             if (File.Exists(configFilePath))
             {
-                result = File.ReadAllText(configFilePath, Encoding.UTF8).FromXml<Models.EvbeNorConfig>();
+                result = File.ReadAllText(configFilePath, Encoding.UTF8).FromXml<Models.BeInTouchConfig>();
                 result.Server = GetServerFromReleaseType(releaseType);
 
                 return result;
@@ -84,7 +84,7 @@ namespace Plugin.EvbeNor.App.Helpers.Config
             configFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), BaseConfigFileName);
             if (File.Exists(configFilePath))
             {
-                result = File.ReadAllText(configFilePath, Encoding.UTF8).FromXml<Models.EvbeNorConfig>();
+                result = File.ReadAllText(configFilePath, Encoding.UTF8).FromXml<Models.BeInTouchConfig>();
             }
 
             Save(result);
@@ -96,7 +96,7 @@ namespace Plugin.EvbeNor.App.Helpers.Config
         /// Сохранить файл конфигурации.
         /// </summary>
         /// <param name="config">Данные конфигурации.</param>
-        private static void Save(Models.EvbeNorConfig config)
+        private static void Save(Models.BeInTouchConfig config)
         {
             File.WriteAllText(Path.Combine(PluginContext.Integration.GetConfigsDirectoryPath(), PluginConfigFileName), config.ToXml(), Encoding.UTF8);
         }

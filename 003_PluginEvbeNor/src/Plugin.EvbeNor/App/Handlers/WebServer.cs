@@ -1,5 +1,4 @@
 using Plugin.EvbeNor.App.WebServer.Base;
-using Plugin.EvbeNor.App.WebServer.SimpleJson;
 using RestSharp;
 using Serilog;
 using System;
@@ -49,9 +48,9 @@ namespace Plugin.EvbeNor.App.Handlers
                 WebServerEngine = new WebServerEngine();
                 WebServerEngine.OnRoute += OnRoute;
                 WebServerEngine.Start(
-                    localaddr: IPAddress.Parse("0.0.0.0"),
+                    ipAddress: IPAddress.Parse("0.0.0.0"),
                     port: 9002,
-                    backlog: 5
+                    timeout: 5
                 );
             }
         }

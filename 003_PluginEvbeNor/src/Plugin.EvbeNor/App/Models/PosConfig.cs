@@ -5,6 +5,7 @@ using Clients.IikoCard.Pos.Interfaces;
 using Clients.IikoCard.Pos.Models.Configs;
 using Newtonsoft.Json;
 using Plugin.EvbeNor.App.Helpers;
+using Plugin.EvbeNor.App.Interfaces;
 using Serilog;
 
 namespace Plugin.EvbeNor.App.Models
