@@ -16,6 +16,8 @@ namespace Plugin.EvbeNor
                 if (PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal)
                 {
                     App.Workers.Workers.Initialize(subscriptions);
+                    PluginContext.WebServerHandler.Start();
+                    subscriptions.Push(System.Reactive.Disposables.Disposable.Create(PluginContext.WebServerHandler.Stop));
                 }
                 subscriptions.Push(OrderChangedHandler = new App.Handlers.OrderChangedHandler());
                 subscriptions.Push(new App.Handlers.CafeSessionEventsHandler());
