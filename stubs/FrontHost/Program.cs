@@ -165,6 +165,7 @@ namespace FrontHost
 
         private static void Print(string what, IOrder order)
             => Console.WriteLine($"FrontHost: {what} {order.Number} {order.Id} {order.Status} sum {order.ResultSum:0.00} " +
-                                 $"paid {order.Payments.Sum(item => item.Sum):0.00} revision {order.Revision} guests {order.CustomerIds.Count}");
+                                 $"paid {order.Payments.Sum(item => item.Sum):0.00} ({string.Join(", ", order.Payments.Select(item => $"{item.Type.Name} {item.Sum:0.00}"))}) " +
+                                 $"revision {order.Revision} guests {order.CustomerIds.Count}");
     }
 }
