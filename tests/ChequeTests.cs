@@ -29,11 +29,12 @@ namespace Plugin.BeInTouch.Tests
         [Fact]
         public void BillChequeAddsAnEmptyDocWithoutJoinUsUrlAndNothingForAGuest()
         {
+            var order = Front.Terminal.CreateOrder(100);
             var joinUsUrl = Context.PluginConfig.JoinUsUrl;
             try
             {
                 Context.PluginConfig.JoinUsUrl = "";
-                Front.Terminal.PrintBillCheque(Front.Terminal.Cashier, Front.Terminal.CreateOrder(100), PrinterSelectionMode.None);
+                Front.Terminal.PrintBillCheque(Front.Terminal.Cashier, order, PrinterSelectionMode.None);
                 Assert.EndsWith("<doc />", LastCheque().TrimEnd());
             }
             finally

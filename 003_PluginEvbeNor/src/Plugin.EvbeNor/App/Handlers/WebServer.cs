@@ -211,7 +211,7 @@ namespace Plugin.EvbeNor.App.Handlers
             {
                 var orderGuid = args.RequestParams.GetParam("orderId", Guid.Empty);
                 var phone = args.RequestParams.GetParam("guest", string.Empty);
-                var orderUuid = args.RequestParams.GetParam("guest", (string)null) ?? PluginContext.PluginConfig.Key;
+                var orderUuid = args.RequestParams.GetParam("key", (string)null) ?? PluginContext.PluginConfig.Key;
                 AddGuestAction.Invoke(clientSocket, orderGuid, phone, orderUuid);
             }
             catch (Exception exception)
