@@ -4,7 +4,6 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Plugin.EvbeNor.App.Helpers.Config;
 using Resto.Front.Api.Data.Orders;
 using StandIns;
 using StandIns.Front;
@@ -17,8 +16,8 @@ namespace Plugin.BeInTouch.Tests
     /// </summary>
     public static class Front
     {
-        public const string Token = "test-token";
-        public static readonly Guid WalletId = Guid.NewGuid();
+        public const string Token = FrontHost.Program.Token;
+        public static readonly Guid WalletId = FrontHost.Program.WalletId;
         public static readonly LogWriter Output = new LogWriter();
         public static readonly Terminal Terminal;
         public static readonly BeInTouchService Service;
@@ -28,28 +27,10 @@ namespace Plugin.BeInTouch.Tests
 
         static Front()
         {
-            Terminal = new Terminal(Path.Combine(Path.GetTempPath(), "beintouch-tests-" + Guid.NewGuid()), Output).Install();
-            Terminal.AddUser("PIN_PLACEHOLDER", "Plugin.BeInTouch");
-            Terminal.AddPaymentType("Наличные");
-            Terminal.AddPaymentType("Бонусы BeInTouch");
-            Service = new BeInTouchService
-            {
-                Token = Token,
-                RestaurantCode = "4217",
-                JoinUsUrl = "https://join.bonus-service.example/r/4217",
-                Key = "k3Y7v9Qx2Lm8Pz4Rt6Wn1Bc5Hd0Fg2Js:iV4n8Qe2Tx6Lz0Pk",
-                PosAddress = "127.0.0.1",
-                PosPort = 7001,
-                WalletId = WalletId,
-                PosLogin = "pos-login",
-                PosPassword = "pos-password"
-            };
-            Network.Register(new Uri(EvbeNorConfigHelper.ProdServer), Service);
-            Pos = new PosServer(Terminal, "pos-login", "pos-password");
-            Pos.AddProgram(WalletId, "BeInTouch", 0.5m);
-            Network.Register("127.0.0.1", 7001, Pos);
-            WriteToken(Token);
-            Plugin = new EntryPoint();
+            Plugin = FrontHost.Program.Start(Path.Combine(Path.GetTempPath(), "beintouch-tests-" + Guid.NewGuid()), Output);
+            Terminal = FrontHost.Program.Terminal;
+            Service = FrontHost.Program.Service;
+            Pos = FrontHost.Program.Pos;
         }
 
         public static string ConfigPath(string name) => Path.Combine(Terminal.GetConfigsDirectoryPath(), name);

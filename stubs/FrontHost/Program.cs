@@ -16,44 +16,18 @@ namespace FrontHost
 {
     public static class Program
     {
-        private const string Token = "restaurant-token-0001";
-        private static readonly Guid WalletId = Guid.Parse("6f1c2a52-5d0e-4c1b-9a43-3f1f5a1b2c01");
+        public const string Token = "restaurant-token-0001";
+        public static readonly Guid WalletId = Guid.Parse("6f1c2a52-5d0e-4c1b-9a43-3f1f5a1b2c01");
         private static readonly Dictionary<int, Guid> Orders = new Dictionary<int, Guid>();
-        private static Terminal terminal;
-        private static BeInTouchService service;
-        private static PosServer pos;
+        public static Terminal Terminal { get; private set; }
+        public static BeInTouchService Service { get; private set; }
+        public static PosServer Pos { get; private set; }
 
         public static void Main(string[] args)
         {
             var dataFolder = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "Plugin.BeInTouch.FrontHost");
-            terminal = new Terminal(dataFolder, Console.Out).Install();
-            terminal.AddUser("PIN_PLACEHOLDER", "Plugin.BeInTouch");
-            terminal.AddPaymentType("Наличные");
-            terminal.AddPaymentType("Бонусы BeInTouch");
-
-            service = new BeInTouchService
-            {
-                Token = Token,
-                RestaurantCode = "4217",
-                JoinUsUrl = "https://join.bonus-service.example/r/4217",
-                Key = "k3Y7v9Qx2Lm8Pz4Rt6Wn1Bc5Hd0Fg2Js:iV4n8Qe2Tx6Lz0Pk",
-                PosAddress = "127.0.0.1",
-                PosPort = 7001,
-                WalletId = WalletId,
-                PosLogin = "pos-login",
-                PosPassword = "pos-password"
-            };
-            Network.Register(new Uri(EvbeNorConfigHelper.ProdServer), service);
-            pos = new PosServer(terminal, "pos-login", "pos-password");
-            pos.AddProgram(WalletId, "BeInTouch", 0.5m);
-            Network.Register("127.0.0.1", 7001, pos);
-
-            var configPath = Path.Combine(terminal.GetConfigsDirectoryPath(), "bit_plugin_config.xml");
-            if (!File.Exists(configPath))
-                File.WriteAllText(configPath, $"<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<BeInTouchConfig>\n  <Token>{Token}</Token>\n</BeInTouchConfig>\n");
-
             Console.WriteLine($"FrontHost: data folder {dataFolder}, token {Token}");
-            var plugin = new Plugin.EntryPoint();
+            var plugin = Start(dataFolder, Console.Out);
             Console.WriteLine("FrontHost: plug-in loaded; commands: client, order, guest, bill, pay, storno, delete, split, session, orders, bit, quit");
 
             string line;
@@ -76,46 +50,78 @@ namespace FrontHost
             Console.WriteLine("FrontHost: bye");
         }
 
+        /// <summary>Does iikoFront's part up to the plug-in's creation: terminal, service, POS server, token.</summary>
+        public static Plugin.EntryPoint Start(string dataFolder, TextWriter output)
+        {
+            Terminal = new Terminal(dataFolder, output).Install();
+            Terminal.AddUser("PIN_PLACEHOLDER", "Plugin.BeInTouch");
+            Terminal.AddPaymentType("Наличные");
+            Terminal.AddPaymentType("Бонусы BeInTouch");
+
+            Service = new BeInTouchService
+            {
+                Token = Token,
+                RestaurantCode = "4217",
+                JoinUsUrl = "https://join.bonus-service.example/r/4217",
+                Key = "k3Y7v9Qx2Lm8Pz4Rt6Wn1Bc5Hd0Fg2Js:iV4n8Qe2Tx6Lz0Pk",
+                PosAddress = "127.0.0.1",
+                PosPort = 7001,
+                WalletId = WalletId,
+                PosLogin = "pos-login",
+                PosPassword = "pos-password"
+            };
+            Network.Register(new Uri(EvbeNorConfigHelper.ProdServer), Service);
+            Pos = new PosServer(Terminal, "pos-login", "pos-password");
+            Pos.AddProgram(WalletId, "BeInTouch", 0.5m);
+            Network.Register("127.0.0.1", 7001, Pos);
+
+            var configPath = Path.Combine(Terminal.GetConfigsDirectoryPath(), "bit_plugin_config.xml");
+            if (!File.Exists(configPath))
+                File.WriteAllText(configPath, $"<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<BeInTouchConfig>\n  <Token>{Token}</Token>\n</BeInTouchConfig>\n");
+
+            return new Plugin.EntryPoint();
+        }
+
         private static void Run(string[] words)
         {
             switch (words[0])
             {
                 case "client":
-                    terminal.AddClient(words[1], words[2]);
-                    pos.SetBalance(words[1], WalletId, decimal.Parse(words[3]));
+                    Terminal.AddClient(words[1], words[2]);
+                    Pos.SetBalance(words[1], WalletId, decimal.Parse(words[3]));
                     Console.WriteLine($"FrontHost: client {words[2]} {words[1]}, balance {words[3]}");
                     break;
                 case "order":
-                    Print("order", Track(terminal.CreateOrder(decimal.Parse(words[1]))));
+                    Print("order", Track(Terminal.CreateOrder(decimal.Parse(words[1]))));
                     break;
                 case "guest":
-                    var client = terminal.TryGetClientByPhone(terminal.Cashier, words[2]) ?? throw new ArgumentException($"No client {words[2]}.");
-                    terminal.AddClientToOrder(terminal.Cashier, Order(words[1]), client);
+                    var client = Terminal.TryGetClientByPhone(Terminal.Cashier, words[2]) ?? throw new ArgumentException($"No client {words[2]}.");
+                    Terminal.AddClientToOrder(Terminal.Cashier, Order(words[1]), client);
                     Print("guest added", Order(words[1]));
                     break;
                 case "bill":
-                    terminal.PrintBillCheque(terminal.Cashier, Order(words[1]), PrinterSelectionMode.None);
+                    Terminal.PrintBillCheque(Terminal.Cashier, Order(words[1]), PrinterSelectionMode.None);
                     Print("billed", Order(words[1]));
                     break;
                 case "pay":
-                    Print("paid", terminal.Pay(Order(words[1])));
+                    Print("paid", Terminal.Pay(Order(words[1])));
                     break;
                 case "storno":
-                    Print("storno", Track(terminal.Storno(Order(words[1]))));
+                    Print("storno", Track(Terminal.Storno(Order(words[1]))));
                     break;
                 case "delete":
-                    terminal.Delete(Order(words[1]));
+                    Terminal.Delete(Order(words[1]));
                     Print("deleted", Order(words[1]));
                     break;
                 case "split":
-                    foreach (var child in terminal.Split(Order(words[1]))) Print("split into", Track(child));
+                    foreach (var child in Terminal.Split(Order(words[1]))) Print("split into", Track(child));
                     break;
                 case "session":
-                    terminal.OpenCafeSession();
+                    Terminal.OpenCafeSession();
                     Console.WriteLine("FrontHost: cafe session opened");
                     break;
                 case "orders":
-                    foreach (var order in terminal.GetOrders(true)) Print("order", order);
+                    foreach (var order in Terminal.GetOrders(true)) Print("order", order);
                     break;
                 case "bit":
                     Bit(words);
@@ -131,19 +137,19 @@ namespace FrontHost
             switch (words[1])
             {
                 case "check_in":
-                    service.PushCheckIn(Orders[int.Parse(words[2])], words[3]);
+                    Service.PushCheckIn(Orders[int.Parse(words[2])], words[3]);
                     break;
                 case "bonuses_spend":
-                    service.PushBonusesSpend(Orders[int.Parse(words[2])]);
+                    Service.PushBonusesSpend(Orders[int.Parse(words[2])]);
                     break;
                 case "update_pos_data":
-                    service.PushUpdatePosData(words[2], int.Parse(words[3]), words[4], words[5]);
+                    Service.PushUpdatePosData(words[2], int.Parse(words[3]), words[4], words[5]);
                     break;
                 case "sent":
-                    foreach (var item in service.Terminals)
+                    foreach (var item in Service.Terminals)
                         Console.WriteLine($"BeInTouch: terminal {string.Join(",", item.Ips)}:{item.Port} v{item.Version} main={item.IsMain} connected={item.Connected}");
-                    lock (service.Received)
-                        foreach (var item in service.Received)
+                    lock (Service.Received)
+                        foreach (var item in Service.Received)
                             Console.WriteLine($"BeInTouch: {item.Route} {item.Body}");
                     return;
                 default:
@@ -160,7 +166,7 @@ namespace FrontHost
         }
 
         private static IOrder Order(string number)
-            => terminal.TryGetOrderById(Orders.TryGetValue(int.Parse(number), out var id) ? id : Guid.Empty)
+            => Terminal.TryGetOrderById(Orders.TryGetValue(int.Parse(number), out var id) ? id : Guid.Empty)
                ?? throw new ArgumentException($"No order {number}.");
 
         private static void Print(string what, IOrder order)
