@@ -42,15 +42,7 @@ namespace Awesome.Iiko.WebSocket
         }
 
         public void Send(string data)
-        {
-            if (connection == null)
-            {
-                var exception = new InvalidOperationException("The WebSocket connection is not open.");
-                OnError?.Invoke(this, new ErrorEventArgs { Exception = exception, Message = exception.Message });
-                return;
-            }
-            connection.Receive(data);
-        }
+            => (connection ?? throw new InvalidOperationException("The WebSocket connection is not open.")).Receive(data);
 
         public void Close()
         {
@@ -91,9 +83,6 @@ namespace Awesome.Iiko.WebSocket.Models
     {
         [JsonProperty("type")]
         public string Type { get; set; }
-
-        [JsonProperty("identifier")]
-        public string Identifier { get; set; }
 
         [JsonProperty("context")]
         public ContextObject Context { get; set; }

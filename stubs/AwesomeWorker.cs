@@ -13,13 +13,10 @@ namespace Awesome.Worker.Base
 
         protected BaseWorker(string name, TimeSpan interval, bool isRun, ILogger logger)
         {
-            Name = name;
             Logger = logger;
             this.interval = interval;
             timer = new Timer(Tick, null, isRun ? interval : Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
         }
-
-        public string Name { get; }
 
         protected ILogger Logger { get; }
 

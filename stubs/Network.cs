@@ -15,14 +15,6 @@ namespace StandIns
 
         public static void Register(Uri address, object server) => Register(address.Host, address.Port, server);
 
-        public static void Unregister(object server)
-        {
-            foreach (var item in Servers)
-            {
-                if (item.Value == server) Servers.TryRemove(item.Key, out _);
-            }
-        }
-
         /// <summary>The server at the address, or a refused connection.</summary>
         public static T Find<T>(string host, int? port) where T : class
             => Servers.TryGetValue(Key(host, port ?? 0), out var server) && server is T found

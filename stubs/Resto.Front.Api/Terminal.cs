@@ -99,11 +99,6 @@ namespace StandIns.Front
             return Change(change => change.Add(order)).Single();
         }
 
-        public IOrder FindOrder(int number)
-        {
-            lock (sync) return orders.LastOrDefault(item => item.Number == number);
-        }
-
         public void OpenCafeSession()
         {
             lock (sync) cafeSessions.Add(new CafeSession { Number = cafeSessions.Count + 1, OpenTime = DateTime.Now });
