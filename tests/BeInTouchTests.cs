@@ -82,6 +82,8 @@ namespace Plugin.BeInTouch.Tests
         [Fact]
         public void OrdersReachTheServiceWithGuestAndLimitAndEachRevisionOnlyOnce()
         {
+            // A worker started by a test before takes every revision as sent at its first pass, 5 s after its start.
+            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(6));
             var phone = Front.Guest(100);
             var order = Front.Terminal.CreateOrder(100);
             Front.Service.PushCheckIn(order.Id, phone);
