@@ -77,6 +77,16 @@ namespace Plugin.BeInTouch.Tests
 
             Assert.Equal(300, paid.Payments.Single(item => item.Type.Name == "Бонусы BeInTouch").Sum);
             Assert.Equal(700, paid.Payments.Single(item => item.Type.Name == "Наличные").Sum);
+
+            // Back on the payment screen with the bonus payment already added: it is added anew.
+            order = Front.Terminal.CreateOrder(1000);
+            Front.Service.PushCheckIn(order.Id, Front.Guest(300));
+            Front.Service.PushBonusesSpend(order.Id);
+            var session = Front.Terminal.CreateEditSession();
+            session.AddPaymentItem(100, null, Front.Terminal.GetPaymentTypes().Single(item => item.Name == "Бонусы BeInTouch"), order);
+            Front.Terminal.SubmitChanges(Front.Terminal.Cashier, session);
+
+            Assert.Equal(300, Front.Terminal.Pay(order).Payments.Single(item => item.Type.Name == "Бонусы BeInTouch").Sum);
         }
     }
 }

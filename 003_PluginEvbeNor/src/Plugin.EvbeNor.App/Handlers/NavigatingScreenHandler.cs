@@ -79,7 +79,7 @@ namespace Plugin.EvbeNor.App.Handlers
                                                                 };
 
                         // Если типа оплаты бонусы еще нет в заказе, то добавляем.
-                        if (!arg.order.Payments.Any(item => item.Type.Id == iikoCard.Id))
+                        if (!arg.order.GetCurrentVersion().Payments.Any(item => item.Type.Id == iikoCard.Id))
                         {
                             var currentVersionOrder = arg.order.GetCurrentVersion();
 
