@@ -3,6 +3,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using Plugin.EvbeNor.App.Extensions.Order;
 using Plugin.EvbeNor.App.Helpers;
+using Plugin.EvbeNor.App.Helpers.Config;
 using Plugin.EvbeNor.App.Workers;
 using Xunit;
 using Context = Plugin.EvbeNor.PluginContext;
@@ -97,6 +98,25 @@ namespace Plugin.BeInTouch.Tests
             var revisions = Front.Service.ReceivedOn("orders").Select(JObject.Parse).Where(body => (string) body["Id"] == id).Select(body => (int) body["Revision"]).ToList();
             Assert.Equal(revisions.Distinct().Count(), revisions.Count);
             Assert.Contains(Front.Service.ReceivedOn("orders").Select(JObject.Parse), body => (string) body["Id"] == id && (string) body["Phone"] == phone);
+
+            // An order the service could not be reached for is sent at the next pass.
+            var worker = new SendOrdersToBitWorker(TimeSpan.FromSeconds(5), false);
+            worker.Elapsed();
+            var service = new Uri(EvbeNorConfigHelper.ProdServer);
+            try
+            {
+                StandIns.Network.Register(service, null);
+                order = Front.Terminal.CreateOrder(100);
+                Assert.True(Front.WaitFor(() => order.GetParentId() == order.Id));
+                ((StandIns.Front.Order) Front.Terminal.TryGetOrderById(order.Id)).OpenTime = DateTime.Now.AddMinutes(-1);
+                worker.Elapsed();
+            }
+            finally
+            {
+                StandIns.Network.Register(service, Front.Service);
+            }
+            worker.Elapsed();
+            Assert.Contains(Front.Service.ReceivedOn("orders"), body => body.Contains(order.Id.ToString()));
         }
 
         [Fact]

@@ -90,6 +90,7 @@ namespace Plugin.EvbeNor.App.Workers
             if (result != null && result.StatusCode != 0)
             {
                 Serilog.Log.Information("Order {OrderId} with revision {Revision} has been sent.", order.Id, order.Revision);
+                _sendedRevisions.Add(order.Revision);
                 SuccessSentOrderAction(order, phone);
             }
         }
@@ -114,7 +115,6 @@ namespace Plugin.EvbeNor.App.Workers
                         {
                             Logger.Information("Найдена не отправленная версия ({Revision}) заказа {OrderNum}:{OrderId}", order.Revision, order.Number, order.Id);
                             SentOrder(order);
-                            _sendedRevisions.Add(order.Revision);
                         }
                         catch (Exception e)
                         {
