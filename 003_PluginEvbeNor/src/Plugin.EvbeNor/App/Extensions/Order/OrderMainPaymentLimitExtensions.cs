@@ -74,7 +74,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
                         });
             var timeoutPolicy =
                 Policy
-                    .Timeout(3);
+                    .Timeout(3, Polly.Timeout.TimeoutStrategy.Pessimistic);
 
             try
             {
