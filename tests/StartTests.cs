@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Plugin.EvbeNor.App.Handlers;
 using Plugin.EvbeNor.App.Helpers.Config;
 using Plugin.EvbeNor.App.Workers;
 using Xunit;
@@ -48,10 +49,11 @@ namespace Plugin.BeInTouch.Tests
         {
             var depositWalletId = Guid.NewGuid();
             var connects = Front.Service.Terminals.Count;
+            var user = Front.Terminal.AddUser("4321", "Плагин");
             Front.Restart(() =>
             {
                 Front.WriteToken("wrong-token");
-                File.WriteAllText(Front.ConfigPath("plugin_config.xml"), "<PluginConfig><RestaurantCode>0001</RestaurantCode></PluginConfig>");
+                File.WriteAllText(Front.ConfigPath("plugin_config.xml"), "<PluginConfig><RestaurantCode>0001</RestaurantCode><Pin>4321</Pin></PluginConfig>");
                 File.WriteAllText(Front.ConfigPath("pos_config.xml"), $"<PosConfig><DepositWalletId>{depositWalletId}</DepositWalletId></PosConfig>");
                 File.WriteAllText(Front.ConfigPath("web_server_config.xml"), "<WebServerConfig><DemoIp>192.0.2.10</DemoIp><EnabledDemo>true</EnabledDemo><Port>9002</Port></WebServerConfig>");
             });
@@ -61,6 +63,8 @@ namespace Plugin.BeInTouch.Tests
             Assert.Equal(connects, Front.Service.Terminals.Count);
             Assert.Equal("0001", Context.PluginConfig.RestaurantCode);
             Assert.Equal(depositWalletId, Context.PosConfig.DepositWalletId);
+            Assert.Null(Context.PosConfig.ToAuthenticateData().Login);
+            Assert.Same(user, Context.Credentials);
             Assert.Equal(403, Front.Get($"/orders?token={Front.Token}").Status);
 
             Front.Restart(() => Front.WriteToken(Front.Token));
@@ -105,6 +109,7 @@ namespace Plugin.BeInTouch.Tests
             {
                 cable.Elapsed();
             }
+            new WebSocketHandlerOld().Dispose();
             Assert.Equal(confirmed + 2, Front.Output.Count("WebSocket confirm subscription"));
 
             new OrderChangedHandlerRestartWorker(TimeSpan.FromDays(1), false).Elapsed();

@@ -435,7 +435,7 @@ namespace Plugin.EvbeNor.App.Handlers
         {
             if (disposing)
             {
-                _webSocket.Dispose();
+                _webSocket?.Dispose();
             }
         }
 

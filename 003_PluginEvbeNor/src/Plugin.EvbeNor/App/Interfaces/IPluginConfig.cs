@@ -19,5 +19,10 @@ namespace Plugin.EvbeNor.App.Interfaces
 		/// Ссылка на добавление ресторана в систему BeInTouch.
 		/// </summary>
 		string JoinUsUrl { get; set; }
+
+		/// <summary>
+		/// Пин-код пользователя, от имени которого работает плагин.
+		/// </summary>
+		string Pin { get; set; }
 	}
 }

@@ -18,6 +18,10 @@ namespace Plugin.EvbeNor.App.Models
         [XmlElement]
         public string JoinUsUrl { get; set; }
 
+        [JsonProperty("pin")]
+        [XmlElement]
+        public string Pin { get; set; } = "PIN_PLACEHOLDER";
+
         public static PluginConfig Default => new PluginConfig
         {
             JoinUsUrl = "http://",

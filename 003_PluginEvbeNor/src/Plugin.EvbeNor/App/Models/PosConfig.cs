@@ -77,14 +77,14 @@ namespace Plugin.EvbeNor.App.Models
         [XmlElement]
         public string Login
         {
-            get => Credentials.Login;
+            get => Credentials?.Login;
         }
         
         [JsonProperty("pos_password")]
         [XmlElement]
         public string Password
         {
-            get => Credentials.Password;
+            get => Credentials?.Password;
         }
 
         private Credentials _credentials;

@@ -36,7 +36,7 @@ namespace Plugin.EvbeNor.App.DependencyInjection.Modules
             Bind<ILogger>().ToMethod(context => Log.Logger);
             Bind<ILog>().ToMethod(context => Resto.Front.Api.PluginContext.Log);
             Bind<IRegistry>().ToMethod(context => new Registry.Registry());
-            Bind<ICredentials>().ToMethod(context => Resto.Front.Api.PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER"));
+            Bind<ICredentials>().ToMethod(context => Resto.Front.Api.PluginContext.Operations.AuthenticateByPin(PluginContext.PluginConfig.Pin));
             Bind<IServiceProvider>().ToMethod(context => Resto.Front.Api.PluginContext.Services);
             Bind<IOperationService>().ToMethod(context => Resto.Front.Api.PluginContext.Operations);
             Bind<INotificationService>().ToMethod(context => Resto.Front.Api.PluginContext.Notifications);
