@@ -109,8 +109,8 @@ namespace Plugin.BeInTouch.Tests
             {
                 cable.Elapsed();
             }
-            new WebSocketHandlerOld().Dispose();
             Assert.Equal(confirmed + 2, Front.Output.Count("WebSocket confirm subscription"));
+            new WebSocketHandlerOld().Dispose();
 
             new OrderChangedHandlerRestartWorker(TimeSpan.FromDays(1), false).Elapsed();
             var order = Front.Terminal.CreateOrder(100);

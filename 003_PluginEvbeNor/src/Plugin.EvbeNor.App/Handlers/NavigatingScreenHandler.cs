@@ -78,11 +78,11 @@ namespace Plugin.EvbeNor.App.Handlers
                                                                     SearchScope = IikoCard51SearchScope.Local
                                                                 };
 
-                        // Если типа оплаты бонусы еще нет в заказе, то добавляем.
-                        if (!arg.order.GetCurrentVersion().Payments.Any(item => item.Type.Id == iikoCard.Id))
-                        {
-                            var currentVersionOrder = arg.order.GetCurrentVersion();
+                        var currentVersionOrder = arg.order.GetCurrentVersion();
 
+                        // Если типа оплаты бонусы еще нет в заказе, то добавляем.
+                        if (!currentVersionOrder.Payments.Any(item => item.Type.Id == iikoCard.Id))
+                        {
                             var paymentSum = pointsDebitItogSum;
 
                             if (paymentSum > 0)
