@@ -44,7 +44,7 @@ namespace Plugin
 
         private static void InitializeLogger()
         {
-            var token = EvbeNorConfigHelper.Load("market").Token;
+            var token = BeInTouchConfigHelper.Load("market").Token;
             var terminalId = PluginContext.Operations.GetHostTerminal()?.Id.ToString();
 
             Log.Logger = new LoggerConfiguration()

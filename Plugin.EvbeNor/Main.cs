@@ -46,7 +46,7 @@ namespace Plugin.EvbeNor
             PluginContext
                 .Kernel
                 .Bind<App.Interfaces.IBeInTouchConfig>()
-                .ToMethod(context => App.Helpers.Config.EvbeNorConfigHelper.Load(releaseType))
+                .ToMethod(context => App.Helpers.Config.BeInTouchConfigHelper.Load(releaseType))
                 .InSingletonScope();
 
             var ips = PluginContext.WebServerConfig.Ips;

@@ -102,7 +102,7 @@ namespace Plugin.BeInTouch.Tests
             // An order the service could not be reached for is sent at the next pass.
             var worker = new SendOrdersToBitWorker(TimeSpan.FromSeconds(5), false);
             worker.Elapsed();
-            var service = new Uri(EvbeNorConfigHelper.ProdServer);
+            var service = new Uri(BeInTouchConfigHelper.ProdServer);
             try
             {
                 StandIns.Network.Register(service, null);

@@ -59,7 +59,7 @@ namespace Plugin.BeInTouch.Tests
             });
 
             Assert.Equal("wrong-token", Context.BeInTouchConfig.Token);
-            Assert.Equal(EvbeNorConfigHelper.ProdServer, Context.BeInTouchConfig.Server);
+            Assert.Equal(BeInTouchConfigHelper.ProdServer, Context.BeInTouchConfig.Server);
             Assert.Equal(connects, Front.Service.Terminals.Count);
             Assert.Equal("0001", Context.PluginConfig.RestaurantCode);
             Assert.Equal(depositWalletId, Context.PosConfig.DepositWalletId);
@@ -78,20 +78,20 @@ namespace Plugin.BeInTouch.Tests
         public void BeInTouchConfigFallsBackFromTheFileToTheBaseFileToTheDefault()
         {
             var configPath = Front.ConfigPath("bit_plugin_config.xml");
-            var basePath = Path.Combine(Path.GetDirectoryName(typeof(EvbeNorConfigHelper).Assembly.Location), "base.bit_plugin_config.xml");
+            var basePath = Path.Combine(Path.GetDirectoryName(typeof(BeInTouchConfigHelper).Assembly.Location), "base.bit_plugin_config.xml");
             try
             {
-                Assert.Equal(EvbeNorConfigHelper.DevServer, EvbeNorConfigHelper.Load("dev").Server);
-                Assert.Equal(Front.Token, EvbeNorConfigHelper.Load("market").Token);
+                Assert.Equal(BeInTouchConfigHelper.DevServer, BeInTouchConfigHelper.Load("dev").Server);
+                Assert.Equal(Front.Token, BeInTouchConfigHelper.Load("market").Token);
 
                 File.Delete(configPath);
                 File.WriteAllText(basePath, "<BeInTouchConfig><Token>base-token</Token></BeInTouchConfig>");
-                Assert.Equal("base-token", EvbeNorConfigHelper.Load("market").Token);
+                Assert.Equal("base-token", BeInTouchConfigHelper.Load("market").Token);
                 Assert.Contains("base-token", File.ReadAllText(configPath));
 
                 File.Delete(configPath);
                 File.Delete(basePath);
-                Assert.Equal("", EvbeNorConfigHelper.Load("market").Token);
+                Assert.Equal("", BeInTouchConfigHelper.Load("market").Token);
                 Assert.True(File.Exists(configPath));
             }
             finally

@@ -70,7 +70,7 @@ namespace FrontHost
                 PosLogin = "pos-login",
                 PosPassword = "pos-password"
             };
-            Network.Register(new Uri(EvbeNorConfigHelper.ProdServer), Service);
+            Network.Register(new Uri(BeInTouchConfigHelper.ProdServer), Service);
             Pos = new PosServer(Terminal, "pos-login", "pos-password");
             Pos.AddProgram(WalletId, "BeInTouch", 0.5m);
             Network.Register("127.0.0.1", 7001, Pos);

@@ -8,9 +8,9 @@ namespace Plugin.EvbeNor.App.Helpers.Config
     using Serilog;
 
     /// <summary>
-    /// Помощник конфигурации для плагина 'Evbenor'.
+    /// Помощник конфигурации для плагина 'BeInTouch'.
     /// </summary>
-    public static class EvbeNorConfigHelper
+    public static class BeInTouchConfigHelper
     {
         /// <summary>
         /// Сервер продуктивной среды.
