@@ -57,19 +57,19 @@ namespace Plugin.EvbeNor
                           .Distinct()
                           .ToArray();
             }
-            var connectResposne = PluginContext.AuthClient.Connect(ips, PluginContext.WebServerConfig.Port, System.Version.Parse(pluginVersion), PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal);
+            var connectResponse = PluginContext.AuthClient.Connect(ips, PluginContext.WebServerConfig.Port, System.Version.Parse(pluginVersion), PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal);
 
-            if (connectResposne?.IsSuccess == true)
+            if (connectResponse?.IsSuccess == true)
             {
-                PluginContext.PluginConfig.RestaurantCode = connectResposne?.RestaurantCode;
-                PluginContext.PluginConfig.JoinUsUrl = connectResposne?.JoinUsUrl;
-                PluginContext.PluginConfig.Key = connectResposne?.Key;
-                PluginContext.PosConfig.IsEnabled = connectResposne?.PosEnabled;
-                PluginContext.PosConfig.Address = connectResposne?.PosAddress;
-                PluginContext.PosConfig.CredentialsString = connectResposne?.CredentialsString;
-                PluginContext.PosConfig.Credentials = connectResposne?.Credentials;
-                PluginContext.PosConfig.Port = connectResposne?.PosPort;
-                PluginContext.PosConfig.WalletId = connectResposne?.WalletId ?? System.Guid.Empty;
+                PluginContext.PluginConfig.RestaurantCode = connectResponse?.RestaurantCode;
+                PluginContext.PluginConfig.JoinUsUrl = connectResponse?.JoinUsUrl;
+                PluginContext.PluginConfig.Key = connectResponse?.Key;
+                PluginContext.PosConfig.IsEnabled = connectResponse?.PosEnabled;
+                PluginContext.PosConfig.Address = connectResponse?.PosAddress;
+                PluginContext.PosConfig.CredentialsString = connectResponse?.CredentialsString;
+                PluginContext.PosConfig.Credentials = connectResponse?.Credentials;
+                PluginContext.PosConfig.Port = connectResponse?.PosPort;
+                PluginContext.PosConfig.WalletId = connectResponse?.WalletId ?? System.Guid.Empty;
             }
         }
         public static void Stop()

@@ -206,7 +206,7 @@ namespace Plugin.EvbeNor.App.Handlers
 				return;
 			}
 
-			OrderExtensions.DoCheckn(orderId, guest, out var balance);
+			OrderExtensions.DoCheckIn(orderId, guest, out var balance);
 
 			System.Threading.Thread.Sleep(TimeSpan.FromSeconds(1));
 

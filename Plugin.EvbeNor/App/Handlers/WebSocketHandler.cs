@@ -20,7 +20,7 @@ namespace Plugin.EvbeNor.App.Handlers
 
         private const string CheckInActionName = "check_in";
         private const string BonusesSpendActionName = "bonuses_spend";
-        private const string messageCommandName = "message";
+        private const string MessageCommandName = "message";
         private const string PluginMonitorChannelName = "PluginMonitorChannel";
         private WebSocket _webSocket;
 
@@ -32,9 +32,9 @@ namespace Plugin.EvbeNor.App.Handlers
 
         #region Private Methods -> OnMessage
 
-        private void OnMessage(object sender, MessageEventArgs e) => HandlerCommand(e.Data);
+        private void OnMessage(object sender, MessageEventArgs e) => HandleCommand(e.Data);
 
-        private void HandlerCommand(string data)
+        private void HandleCommand(string data)
         {
             try
             {
@@ -271,9 +271,9 @@ namespace Plugin.EvbeNor.App.Handlers
                             orderIikoId, temp.Select(item => item.Id).ToArray()
                         );
 
-                        var responce = new
+                        var response = new
                         {
-                            command = messageCommandName,
+                            command = MessageCommandName,
                             identifier = new
                             {
                                 channel = PluginMonitorChannelName,
@@ -287,7 +287,7 @@ namespace Plugin.EvbeNor.App.Handlers
                                 }
                             }.ToJson(Newtonsoft.Json.Formatting.None)
                         }.ToJson(Newtonsoft.Json.Formatting.None);
-                        WebSocketSend(responce);
+                        WebSocketSend(response);
                     }
                     else throw new EntityNotFoundException(orderIikoId, typeof(IOrder));
                 }
@@ -295,9 +295,9 @@ namespace Plugin.EvbeNor.App.Handlers
                 {
                     PluginContext.Operations.GetOrderById(orderIikoId)
                         .AsWithBonuses();
-                    var responce = new
+                    var response = new
                     {
-                        command = messageCommandName,
+                        command = MessageCommandName,
                         identifier = new
                         {
                             channel = PluginMonitorChannelName,
@@ -311,14 +311,14 @@ namespace Plugin.EvbeNor.App.Handlers
                             }
                         }.ToJson(Newtonsoft.Json.Formatting.None)
                     }.ToJson(Newtonsoft.Json.Formatting.None);
-                    WebSocketSend(responce);
+                    WebSocketSend(response);
                 }
             }
             catch (Exception exception)
             {
-                var responce = new
+                var response = new
                 {
-                    command = messageCommandName,
+                    command = MessageCommandName,
                     identifier = new
                     {
                         channel = PluginMonitorChannelName,
@@ -334,17 +334,17 @@ namespace Plugin.EvbeNor.App.Handlers
                         }
                     }.ToJson(Newtonsoft.Json.Formatting.None)
                 }.ToJson(Newtonsoft.Json.Formatting.None);
-                WebSocketSend(responce);
+                WebSocketSend(response);
                 if (!(exception is EntityAlreadyInUseException))
                     throw;
             }
         }
 
-        private void SendCheckinDataToBackend(Guid transactionId, Guid orderIikoId, string guestPhone, decimal masSum)
+        private void SendCheckinDataToBackend(Guid transactionId, Guid orderIikoId, string guestPhone, decimal maxSum)
         {
-            var CheckinResponse = new
+            var checkinResponse = new
             {
-                command = messageCommandName,
+                command = MessageCommandName,
                 identifier = new
                 {
                     channel = PluginMonitorChannelName,
@@ -357,7 +357,7 @@ namespace Plugin.EvbeNor.App.Handlers
                         TransactionId = transactionId,
                         Data = new
                         {
-                            BonusesSpend = masSum,
+                            BonusesSpend = maxSum,
                             CustomerVisits = 0
                         }
                     }
@@ -366,7 +366,7 @@ namespace Plugin.EvbeNor.App.Handlers
 
             try
             {
-                PluginContext.OrdersClient.SetBonusLimit(orderIikoId, masSum);
+                PluginContext.OrdersClient.SetBonusLimit(orderIikoId, maxSum);
             }
             catch (Exception ex)
             {
@@ -382,21 +382,21 @@ namespace Plugin.EvbeNor.App.Handlers
                 Log.Information(ex, "Отправка информации о госте во время чекина закончилась ошибкой: {ErrorMessage}", ex.Message);
             }
 
-            WebSocketSend(CheckinResponse);
+            WebSocketSend(checkinResponse);
         }
 
         private void Command_CheckIn(Guid transactionId, Guid orderIikoId, string guestPhone)
         {
             try
             {
-                orderIikoId.DoCheckn(guestPhone, out decimal masSum);
-                SendCheckinDataToBackend(transactionId, orderIikoId, guestPhone, masSum);
+                orderIikoId.DoCheckIn(guestPhone, out decimal maxSum);
+                SendCheckinDataToBackend(transactionId, orderIikoId, guestPhone, maxSum);
             }
             catch (Exception exception)
             {
                 var errorMessage = new
                 {
-                    command = messageCommandName,
+                    command = MessageCommandName,
                     identifier = new
                     {
                         channel = PluginMonitorChannelName,

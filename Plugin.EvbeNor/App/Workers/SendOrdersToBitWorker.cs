@@ -12,23 +12,23 @@ namespace Plugin.EvbeNor.App.Workers
 {
     public class SendOrdersToBitWorker : BaseWorker
     {
-        private List<int> _sendedRevisions;
+        private List<int> _sentRevisions;
         public SendOrdersToBitWorker(TimeSpan interval, bool isRun = true)
             : base("SendOrdersToBitWorker", interval, isRun, Serilog.Log.Logger) { }
 
-        private void SentOrder(IOrder order)
+        private void SendOrder(IOrder order)
         {
             IClient client;
             var phone = string.Empty;
             if (order is IDeliveryOrder deliveryOrder)
             {
-                SentOrder(deliveryOrder, deliveryOrder.Client, deliveryOrder.Phone);
+                SendOrder(deliveryOrder, deliveryOrder.Client, deliveryOrder.Phone);
                 return;
             }
             client = PluginContext.Operations.TryGetClientById(order.CustomerIds?.FirstOrDefault() ?? Guid.Empty);
             phone = client?.Phones?.FirstOrDefault(item => item.IsMain)?.Value ?? string.Empty;
 
-            SentOrder(order, client, phone);
+            SendOrder(order, client, phone);
         }
 
         void SuccessSentOrderAction(IOrder order, string phone)
@@ -82,7 +82,7 @@ namespace Plugin.EvbeNor.App.Workers
                 Serilog.Log.Information(e, "Не удалось получить бонусные лимиты для отправки из-за ошибки: {ErrorMessage}", e.Message);
             }
         }
-        void SentOrder(IOrder order, IClient client, string phone)
+        void SendOrder(IOrder order, IClient client, string phone)
         {
 
             var result = PluginContext.OrdersClient.SetOrder(order.ToJson(client));
@@ -90,7 +90,7 @@ namespace Plugin.EvbeNor.App.Workers
             if (result != null && result.StatusCode != 0)
             {
                 Serilog.Log.Information("Order {OrderId} with revision {Revision} has been sent.", order.Id, order.Revision);
-                _sendedRevisions.Add(order.Revision);
+                _sentRevisions.Add(order.Revision);
                 SuccessSentOrderAction(order, phone);
             }
         }
@@ -99,14 +99,14 @@ namespace Plugin.EvbeNor.App.Workers
         {
             try
             {
-                if (_sendedRevisions == null)
+                if (_sentRevisions == null)
                 {
-                    _sendedRevisions = PluginContext.Operations.GetOrders(false, false).Select(item => item.Revision).ToList();
+                    _sentRevisions = PluginContext.Operations.GetOrders(false, false).Select(item => item.Revision).ToList();
                 }
 
                 PluginContext.Operations
                     .GetOrders(false, false)
-                    .Where(item => !_sendedRevisions.Contains(item.Revision))
+                    .Where(item => !_sentRevisions.Contains(item.Revision))
                     .Where(item => item.OpenTime.AddSeconds(20) < DateTime.Now)
                     .ToList()
                     .ForEach(order =>
@@ -114,7 +114,7 @@ namespace Plugin.EvbeNor.App.Workers
                         try
                         {
                             Logger.Information("Найдена не отправленная версия ({Revision}) заказа {OrderNum}:{OrderId}", order.Revision, order.Number, order.Id);
-                            SentOrder(order);
+                            SendOrder(order);
                         }
                         catch (Exception e)
                         {

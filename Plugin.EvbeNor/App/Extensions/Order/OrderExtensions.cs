@@ -102,12 +102,12 @@ namespace Plugin.EvbeNor.App.Extensions.Order
             return null;
         }
 
-        public static void DoCheckn(this IOrder order, string guestPhone, out decimal outLimit)
+        public static void DoCheckIn(this IOrder order, string guestPhone, out decimal outLimit)
         {
-            DoCheckn(order.Id, guestPhone, out outLimit);
+            DoCheckIn(order.Id, guestPhone, out outLimit);
         }
 
-        public static void DoCheckn(this Guid orderIikoId, string guestPhone, out decimal outLimit)
+        public static void DoCheckIn(this Guid orderIikoId, string guestPhone, out decimal outLimit)
         {
             outLimit = 0;
             var order = PluginContext.Operations.TryGetOrderById(orderIikoId);
@@ -119,7 +119,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
                 {
                     foreach (var item in childOrders)
                     {
-                        item.DoCheckn(guestPhone, out decimal limit);
+                        item.DoCheckIn(guestPhone, out decimal limit);
                         outLimit += limit;
                     }
 

@@ -136,8 +136,8 @@ namespace Plugin.EvbeNor.App.WebServer.Base
             try
             {
                 var buffer = new byte[1024 * 10];
-                var recivedCount = clientSocket.Receive(buffer);
-                var strReceived = _charEncoder.GetString(buffer, 0, recivedCount);
+                var receivedCount = clientSocket.Receive(buffer);
+                var strReceived = _charEncoder.GetString(buffer, 0, receivedCount);
 
                 var httpMethod = strReceived.Substring(0, strReceived.IndexOf(" ", StringComparison.Ordinal));
 
