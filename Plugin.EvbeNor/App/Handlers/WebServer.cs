@@ -211,8 +211,8 @@ namespace Plugin.EvbeNor.App.Handlers
             {
                 var orderGuid = args.RequestParams.GetParam("orderId", Guid.Empty);
                 var phone = args.RequestParams.GetParam("guest", string.Empty);
-                var orderUuid = args.RequestParams.GetParam("key", (string)null) ?? PluginContext.PluginConfig.Key;
-                AddGuestAction.Invoke(clientSocket, orderGuid, phone, orderUuid);
+                var key = args.RequestParams.GetParam("key", (string)null) ?? PluginContext.PluginConfig.Key;
+                AddGuestAction.Invoke(clientSocket, orderGuid, phone, key);
             }
             catch (Exception exception)
             {

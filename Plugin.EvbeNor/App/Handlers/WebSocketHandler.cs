@@ -255,20 +255,20 @@ namespace Plugin.EvbeNor.App.Handlers
             {
                 if (PluginContext.Operations.TryGetOrderById(orderIikoId) == null)
                 {
-                    var temp = PluginContext.Operations
+                    var childOrders = PluginContext.Operations
                         .GetOrders(isDeleted: false, deletedWithWriteoff: false)
                         .Where(item => item.GetParentId() == orderIikoId);
 
-                    if (temp.Any())
+                    if (childOrders.Any())
                     {
-                        temp.ToList()
+                        childOrders.ToList()
                             .ForEach(item => item.AsWithBonuses());
 
                         Log.Error(
                             "Произведено списание баллов через приложение гостя (или чат бот) в сплит заказ.\n" +
                             "Id исходного заказа: {ParentOrderId}\n" +
                             "Id дочерних заказов: {childOrderIds}",
-                            orderIikoId, temp.Select(item => item.Id).ToArray()
+                            orderIikoId, childOrders.Select(item => item.Id).ToArray()
                         );
 
                         var response = new

@@ -44,13 +44,13 @@ namespace Plugin.EvbeNor.App.Helpers
             
                 using (var decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV))
                 {
-                    using (var msEncrypt = new MemoryStream(toDecryptAsArray))
+                    using (var msDecrypt = new MemoryStream(toDecryptAsArray))
                     {
-                        using (var csEncrypt = new CryptoStream(msEncrypt, decryptor, CryptoStreamMode.Read))
+                        using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                         {
-                            using (var encryptedStream = new StreamReader(csEncrypt))
+                            using (var srDecrypt = new StreamReader(csDecrypt))
                             {
-                                decrypted = encryptedStream.ReadToEnd();
+                                decrypted = srDecrypt.ReadToEnd();
                             }
                         }
                     }

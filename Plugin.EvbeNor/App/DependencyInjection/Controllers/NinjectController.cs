@@ -19,10 +19,10 @@ namespace Plugin.EvbeNor.App.DependencyInjection.Controllers
         /// </summary>
         public IKernel Kernel { get; private set; }
 
-        /// <param name="modul">Ninject-модуль зависимостей</param>
-        public NinjectController(NinjectModule modul)
+        /// <param name="module">Ninject-модуль зависимостей</param>
+        public NinjectController(NinjectModule module)
         {
-            Module = modul;
+            Module = module;
             
             ResetModule();
         }
