@@ -44,16 +44,16 @@ namespace Plugin
 
         private static void InitializeLogger()
         {
-            var token = BeInTouchConfigHelper.Load("market").Token;
+            var token = BeInTouchConfigHelper.Load(Consts.ReleaseType).Token;
             var terminalId = PluginContext.Operations.GetHostTerminal()?.Id.ToString();
 
             Log.Logger = new LoggerConfiguration()
                 .Enrich.WithProperty("Token", token)
                 .Enrich.WithProperty("TerminalId", terminalId)
-                .Enrich.WithProperty("ProjectName", "iiko-bit")
-                .Enrich.WithProperty("SourceName", "plugin")
-                .Enrich.WithProperty("ReleaseVersion", "2.11.12")
-                .Enrich.WithProperty("ReleaseType", "market")
+                .Enrich.WithProperty("ProjectName", Consts.ProjectName)
+                .Enrich.WithProperty("SourceName", Consts.SourceName)
+                .Enrich.WithProperty("ReleaseVersion", Consts.ReleaseVersion)
+                .Enrich.WithProperty("ReleaseType", Consts.ReleaseType)
                 .WriteTo.Http(
                     requestUri: "https://logs.example",
                     queueLimitBytes: null
@@ -64,8 +64,8 @@ namespace Plugin
                     item.SendDefaultPii = true;
                     item.StackTraceMode = StackTraceMode.Enhanced;
                     item.MaxBreadcrumbs = 200;
-                    item.Environment = "market";
-                    item.Release = "2.11.12";
+                    item.Environment = Consts.ReleaseType;
+                    item.Release = Consts.ReleaseVersion;
                     item.MinimumBreadcrumbLevel = LogEventLevel.Information;
                     item.MinimumEventLevel = LogEventLevel.Warning;
                     item.DefaultTags.Add("Token", token);

@@ -48,7 +48,7 @@ namespace Plugin.EvbeNor.App.Handlers
                 WebServerEngine = new WebServerEngine();
                 WebServerEngine.OnRoute += OnRoute;
                 WebServerEngine.Start(
-                    ipAddress: IPAddress.Parse("0.0.0.0"),
+                    ipAddress: IPAddress.Any,
                     port: 9002,
                     timeout: 5
                 );
