@@ -37,7 +37,7 @@ namespace Plugin.EvbeNor.App.Workers
             {
                 if (!string.IsNullOrWhiteSpace(phone))
                 {
-                    var result = PluginContext.OrdersClient.SetGuest(order.Id, phone.Replace("+", ""));
+                    PluginContext.OrdersClient.SetGuest(order.Id, phone.Replace("+", ""));
 
                     Serilog.Log.Information(
                         "Guest number {GuestNumber} for order {OrderId} with revision {Revision} has been sent.",

@@ -8,7 +8,6 @@ using System.Threading;
 using Newtonsoft.Json;
 using Plugin.EvbeNor.App.Extensions;
 using Serilog;
-using SentryExceptionExtensions = Plugin.EvbeNor.App.Extensions.SentryExceptionExtensions;
 
 namespace Plugin.EvbeNor.App.WebServer.Base
 {
