@@ -33,6 +33,11 @@ namespace Plugin.BeInTouch.Tests
             foreach (var name in new[] { "plugin_config.xml", "pos_config.xml", "web_server_config.xml", "bit_plugin_config.xml" })
                 Assert.True(File.Exists(Front.ConfigPath(name)), name);
 
+            Serilog.Log.Fatal(new InvalidOperationException("fatal cause"), "Fatal event");
+            Serilog.Log.Warning(new InvalidOperationException("warning cause"), "Warning event");
+            Assert.Contains("ERROR Fatal event System.InvalidOperationException: fatal cause", Front.Output.Text);
+            Assert.Contains("WARN  Warning event" + Environment.NewLine + "System.InvalidOperationException: warning cause", Front.Output.Text);
+
             var stopped = Front.Output.Count("Plugin stopped.");
             Front.Plugin.Dispose();
 
