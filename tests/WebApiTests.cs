@@ -73,6 +73,7 @@ namespace Plugin.BeInTouch.Tests
                 Assert.Equal(200, Call("/add_guest", $"&orderId={order.Id}{query(phone)}").Status);
                 Assert.Equal(Front.Terminal.TryGetClientByPhone(null, phone).Id, Front.Terminal.TryGetOrderById(order.Id).CustomerIds[0]);
             }
+            Assert.Equal(404, Call("/add_guest", $"&orderId={Guid.NewGuid()}&guest=79990000000").Status);
         }
 
         [Fact]
@@ -86,6 +87,7 @@ namespace Plugin.BeInTouch.Tests
             Assert.DoesNotContain(closed.Id.ToString(), orders);
             Assert.Contains("Бонусы BeInTouch", Front.Get($"/get_payments?token={Front.Token}").Body);
             Assert.Equal(505, (int) Call("/get_bonus_limits", $"&orderId={order.Id}").Body["Reqult"]["Status"]);
+            Assert.Equal(404, Call("/get_bonus_limits", $"&orderId={Guid.NewGuid()}").Status);
 
             Assert.Equal(200, Call("/set_order_to_bill", $"&orderId={order.Id}").Status);
             Assert.Equal(OrderStatus.Bill, Front.Terminal.TryGetOrderById(order.Id).Status);

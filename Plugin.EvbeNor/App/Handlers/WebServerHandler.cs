@@ -200,6 +200,11 @@ namespace Plugin.EvbeNor.App.Handlers
 			}
 
 			var prefOrder = PluginContext.Operations.TryGetOrderById(orderId);
+			if (prefOrder == null)
+			{
+				WebServer.WebServerEngine.Send_NotFound(clientSocket, $"Order '{orderId}' not found.");
+				return;
+			}
 			if (prefOrder.Status != OrderStatus.New && prefOrder.CustomerIds?.Any() == true)
 			{
 				WebServer.WebServerEngine.Send_BadRequest(clientSocket, "When re-adding guest, order must be in status 'New'");
@@ -232,7 +237,12 @@ namespace Plugin.EvbeNor.App.Handlers
 
 		void GetBonusLimits(Socket clientSocket, Guid orderId)
 		{
-			var order = PluginContext.Operations.GetOrders().Single(x => x.Id == orderId);
+			var order = PluginContext.Operations.GetOrders().SingleOrDefault(x => x.Id == orderId);
+			if (order == null)
+			{
+				WebServer.WebServerEngine.Send_NotFound(clientSocket, $"Order '{orderId}' not found.");
+				return;
+			}
 
 			var limits = GetPaymentLimitOld(order);
 
