@@ -46,6 +46,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
             {
                 ex.AddSentryTag("Source", nameof(WebServerEngine));
                 Log.Error(ex, "Не удалось корректно запустить вебсервер: {ErrorMessage}", ex.Message);
+                _serverSocket?.Close();
                 return false;
             }
 
@@ -99,7 +100,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 
             var uris = PluginContext.WebServerConfig.Ips
                 .Append("localhost")
-                .Select(item => new UriBuilder("http", item.ToString(), PluginContext.WebServerConfig.Port).Uri)
+                .Select(item => new UriBuilder("http", item.ToString(), port).Uri)
                 .ToArray();
 
             Log.Information("Webserver was started on: {@Uris}", uris);
@@ -407,6 +408,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
             {
                 ex.AddSentryTag("Source", nameof(WebServerEngine));
                 Log.Error(ex, "Не удалось корректно отправить ответ: {ErrorMessage}", ex.Message);
+                clientSocket.Close();
             }
         }
     }
