@@ -134,7 +134,8 @@ namespace Plugin.EvbeNor.App.Handlers
                         var response = PluginContext.OrdersClient.DeleteOrder(orderId);
                         if (response.IsSuccessful)
                         {
-                            DeletedOrdersIds.Add(orderId);
+                            lock (DeletedOrdersIds)
+                                DeletedOrdersIds.Add(orderId);
                         }
                     });
                 }
