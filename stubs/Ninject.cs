@@ -1,6 +1,6 @@
 // Stand-in for Ninject (not served on NuGet here): a small kernel with the members the plug-in calls.
 // To<T>() builds T through its public constructor, resolving the parameters from the kernel;
-// singletons are kept per kernel; Bind on a created kernel replaces the service's binding.
+// singletons are kept per kernel and disposed with it; Bind on a created kernel replaces the service's binding.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -13,7 +13,7 @@ namespace Ninject
         IKernel Kernel { get; }
     }
 
-    public interface IKernel : IContext
+    public interface IKernel : IContext, IDisposable
     {
         BindingSyntax<T> Bind<T>();
         T Get<T>();
@@ -29,6 +29,11 @@ namespace Ninject
         {
             if (!Singleton) return Factory(context);
             lock (this) return instance ??= Factory(context);
+        }
+
+        internal void Dispose()
+        {
+            lock (this) (instance as IDisposable)?.Dispose();
         }
     }
 
@@ -77,6 +82,11 @@ namespace Ninject
         }
 
         public T Get<T>() => (T) Get(typeof(T));
+
+        public void Dispose()
+        {
+            foreach (var binding in bindings.Values) binding.Dispose();
+        }
 
         private object Get(Type service)
         {

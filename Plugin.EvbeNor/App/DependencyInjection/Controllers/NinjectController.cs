@@ -32,7 +32,9 @@ namespace Plugin.EvbeNor.App.DependencyInjection.Controllers
         /// </summary>
         public void ResetModule()
         {
+            var kernel = Kernel;
             Kernel = new StandardKernel(Module);
+            kernel?.Dispose();
         }
         
         /// <summary>
@@ -41,7 +43,9 @@ namespace Plugin.EvbeNor.App.DependencyInjection.Controllers
         /// <param name="ninjectModule">Ninject-модуль зависимостей</param>
         public void SetModule(NinjectModule ninjectModule)
         {
+            var kernel = Kernel;
             Kernel = new StandardKernel(ninjectModule);
+            kernel?.Dispose();
         }
 
         /// <inheritdoc cref="Dispose"/>
@@ -60,6 +64,7 @@ namespace Plugin.EvbeNor.App.DependencyInjection.Controllers
             if (disposing)
             {
                 // Освобождаем управляемые ресурсы
+                Kernel?.Dispose();
                 Module?.Dispose();
             }
         }
