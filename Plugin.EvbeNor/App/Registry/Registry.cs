@@ -22,10 +22,10 @@ namespace Plugin.EvbeNor.App.Registry
             using (Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine)
             {
                 using (Microsoft.Win32.RegistryKey registryKey =
-                       localMachine.CreateSubKey(RegistryVersionControlPath))
+                       localMachine.OpenSubKey(RegistryVersionControlPath))
                 {
-                    result = registryKey.GetValue(key, value);
-                    registryKey.Flush();
+                    result = registryKey?.GetValue(key, value) ?? value;
+                    registryKey?.Flush();
                 }
 
                 localMachine.Flush();
