@@ -16,7 +16,7 @@ namespace Plugin.EvbeNor.App.Extensions
             try
             {
                 // Получение основной программы лояльности и основного кошелька программы лояльности.
-                var phone = (client.Phones.FirstOrDefault(item => item.IsMain) ?? client.Phones.FirstOrDefault()).Value;
+                var phone = client.Phones.OrderByDescending(item => item.IsMain).FirstOrDefault().Value;
                 var mainWalletId = PluginContext.PosConfig?.WalletId ?? Guid.Empty;
                 var programName = PluginContext.PaymentClient
                     .GetPayments(order.Id, DiscountsMode.ProgramsOnly)

@@ -70,7 +70,7 @@ namespace Plugin.EvbeNor.App.Handlers
                             return;
                         }
 
-                        var phone = arg.order.GetCustomer().Phones.FirstOrDefault(item => item.IsMain) ?? arg.order.GetCustomer().Phones.FirstOrDefault();
+                        var phone = arg.order.GetCustomer().Phones.OrderByDescending(item => item.IsMain).FirstOrDefault();
 
                         var iikoCardPaymentItemAdditionalData = new IikoCard51PaymentItemAdditionalData
                                                                 {
